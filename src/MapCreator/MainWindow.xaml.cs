@@ -40,7 +40,6 @@ namespace MapCreator
         private List<UIElement> selectedElements = new List<UIElement>(); // ★追加: 複数選択リスト
         private int movingPointIndex = -1;
         
-        private enum DragAction { None, Move, MovePoint, Resize, Rotate, DrawRoad, DrawLine, DrawPolygon, DrawCircle, Pan, Skew, ExportArea, GroupSelect }
         
         private Polyline currentRoad = null;
         private Polygon currentPolygon = null;
