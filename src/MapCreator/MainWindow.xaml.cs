@@ -437,6 +437,7 @@ namespace MapCreator
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            e.Cancel = CheckModifiedAndCancel();
         }
 
         private bool CheckModifiedAndCancel()
