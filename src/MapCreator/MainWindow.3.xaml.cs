@@ -296,7 +296,7 @@ namespace MapCreator
             DrawingCanvas.Children.Clear(); DrawingCanvas.Children.Add(roadBorderOverlay); DrawingCanvas.Children.Add(selectionOverlay); DrawingCanvas.Children.Add(exportOverlay); DrawingCanvas.Children.Add(areaSelectOverlay);
             // The undo state is saved for the empty map before the modified flag is reset. Undo
             // then starts from the blank project.
-            DrawingCanvas.Tag = null; currentFilePath = ""; SaveStateForUndo(); isModified = false;
+            DrawingCanvas.Tag = null; currentFilePath = ""; undoStack.Clear(); SaveStateForUndo(); isModified = false;
             MapScaleTransform.ScaleX = 1.0; MapScaleTransform.ScaleY = 1.0;
             // Layout is updated first so ActualWidth and ActualHeight are current. Only then can
             // the view be scrolled to the middle of the map area.
@@ -371,7 +371,7 @@ namespace MapCreator
                     RestoreCanvasFromXaml(File.ReadAllText(dlg.FileName));
                     // The undo baseline is taken after the load, so undo cannot step back to the
                     // previous project.
-                    currentFilePath = dlg.FileName; SaveStateForUndo(); isModified = false;
+                    currentFilePath = dlg.FileName; undoStack.Clear(); SaveStateForUndo(); isModified = false;
                 }
                 catch { MessageBox.Show("読み込みに失敗しました。"); }
             }
