@@ -210,8 +210,14 @@ namespace MapCreator
                 duplicateMi.Click += ((object s, RoutedEventArgs ev) => {
                     clipboardXaml = GetSafeXaml(singleElement);
                     // The duplicate is pasted 30 units right and down of the source so the two do
-                    // not overlap exactly.
-                    PasteElement(new Point(Canvas.GetLeft(singleElement) + 30, Canvas.GetTop(singleElement) + 30));
+                    // not overlap exactly. PasteElement puts a road, line or area's first point on
+                    // the given point and centres every other part on it.
+                    Point refPt;
+                    if (singleElement is Polyline dupPl) refPt = dupPl.Points[0];
+                    else if (singleElement is Polygon dupPg) refPt = dupPg.Points[0];
+                    else if (singleElement is Canvas dupCv && dupCv.Tag as string == "LineGroup" && dupCv.Children[0] is Polyline dupLp) refPt = dupLp.Points[0];
+                    else { Rect b = GetElementBounds(singleElement); refPt = new Point(b.X + b.Width / 2, b.Y + b.Height / 2); }
+                    PasteElement(new Point(refPt.X + 30, refPt.Y + 30));
                 });
 
                 menu.Items.Add(copyMi);
