@@ -26,7 +26,7 @@ public partial class MainWindow : Window
 
             // The current scroll offsets and zoom are stored in the canvas Tag as "h,v,scale" so
             // the snapshot carries the view; RestoreCanvasFromXaml reads them back in that order.
-            DrawingCanvas.Tag = $"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}";
+            DrawingCanvas.Tag = FormattableString.Invariant($"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}");
             undoStack.Push(GetSafeXaml(DrawingCanvas));
 
             RestoreCanvasFromXaml(redoStack.Pop());
@@ -46,9 +46,9 @@ public partial class MainWindow : Window
             if (tag != null && tag.Contains(","))
             {
                 var parts = tag.Split(',');
-                if (parts.Length >= 2 && double.TryParse(parts[0], out double hOffset) && double.TryParse(parts[1], out double vOffset))
+                if (parts.Length >= 2 && double.TryParse(parts[0], System.Globalization.CultureInfo.InvariantCulture, out double hOffset) && double.TryParse(parts[1], System.Globalization.CultureInfo.InvariantCulture, out double vOffset))
                 {
-                    if (parts.Length >= 3 && double.TryParse(parts[2], out double scale))
+                    if (parts.Length >= 3 && double.TryParse(parts[2], System.Globalization.CultureInfo.InvariantCulture, out double scale))
                     {
                         MapScaleTransform.ScaleX = scale;
                         MapScaleTransform.ScaleY = scale;

@@ -54,6 +54,9 @@ namespace MapCreator
 
                 Canvas.SetLeft(selCanvas, lx);
                 Canvas.SetTop(selCanvas, ty);
+                // The handle canvas takes the element's laid-out size, so a relative
+                // RenderTransformOrigin such as the centre resolves to the same point on both.
+                selCanvas.Width = sel.RenderSize.Width; selCanvas.Height = sel.RenderSize.Height;
 
                 if (sel is Polyline poly)
                 {
@@ -202,7 +205,7 @@ namespace MapCreator
                         try
                         {
                             string[] pts = baseCanvas.Tag.ToString()!.Split(',');
-                            Point tailTip = new Point(double.Parse(pts[0]), double.Parse(pts[1]));
+                            Point tailTip = new Point(double.Parse(pts[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(pts[1], System.Globalization.CultureInfo.InvariantCulture));
 
                             var handleTail = new Ellipse { Width = 16, Height = 16, Fill = Brushes.White, Stroke = Brushes.Green, StrokeThickness = 3, Cursor = Cursors.Cross, Tag = sel };
                             Canvas.SetLeft(handleTail, tailTip.X - 8);
@@ -391,10 +394,10 @@ namespace MapCreator
                 BitmapImage bmp = new BitmapImage(new Uri(dlg.FileName));
                 Image bgImage = new Image { Source = bmp, Stretch = Stretch.Uniform, Opacity = 0.6, Tag = "Background" };
                 SetupTransform(bgImage);
-                // The image is centred on the middle of the visible viewport. Its Width and Height
-                // are in device-independent units.
-                double cx = MainScrollViewer.HorizontalOffset + (MainScrollViewer.ViewportWidth / 2);
-                double cy = MainScrollViewer.VerticalOffset + (MainScrollViewer.ViewportHeight / 2);
+                // The image is centred on the middle of the visible viewport, divided by the zoom
+                // to give canvas coordinates. Its Width and Height are in device-independent units.
+                double cx = (MainScrollViewer.HorizontalOffset + (MainScrollViewer.ViewportWidth / 2)) / MapScaleTransform.ScaleX;
+                double cy = (MainScrollViewer.VerticalOffset + (MainScrollViewer.ViewportHeight / 2)) / MapScaleTransform.ScaleY;
                 Canvas.SetLeft(bgImage, cx - (bmp.Width / 2));
                 Canvas.SetTop(bgImage, cy - (bmp.Height / 2));
                 // The very low Z-index keeps the background behind every other item.

@@ -223,8 +223,9 @@ namespace MapCreator
 
                 // Element names are stripped from the copied XAML before parsing, so a pasted part
                 // never brings a Name attribute that could clash with one already on the canvas;
-                // this runs before any type checks below.
-                string cleanXaml = Regex.Replace(clipboardXaml, "Name=\"[^\"]*\"", "");
+                // this runs before any type checks below. A balloon keeps its direction prefix with
+                // a new GUID, because the balloon branch below and its tail rely on that name.
+                string cleanXaml = Regex.Replace(clipboardXaml, "Name=\"(Balloon(?:Up|Down)_)?[^\"]*\"", m => m.Groups[1].Success ? $"Name=\"{m.Groups[1].Value}{Guid.NewGuid():N}\"" : "");
                 UIElement e = (UIElement)XamlReader.Parse(cleanXaml);
                 if (e is FrameworkElement fe)
                 {

@@ -344,7 +344,7 @@ namespace MapCreator
                         Point tPos = e.GetPosition(balloon);
                         // The tail tip is stored in the tag as "x,y" in balloon coordinates, and
                         // the balloon name is what picks an upward or downward tail.
-                        balloon.Tag = $"{tPos.X},{tPos.Y}";
+                        balloon.Tag = FormattableString.Invariant($"{tPos.X},{tPos.Y}");
                         string dir = balloon.Name.Contains("Up") ? "上" : "下";
                         UpdateBalloonGeometry(balloon, tPos, balloon.ActualWidth, balloon.ActualHeight, dir);
                         UpdateSelectionVisuals();
@@ -510,15 +510,16 @@ namespace MapCreator
                                 // shrinks to the overlap, and one fully outside gives zero size
                                 // and changes nothing.
                                 int cX = Math.Max(0, (int)(r.X * sx)); int cY = Math.Max(0, (int)(r.Y * sy));
-                                int cW = Math.Min((int)(r.Width * sx), bs.PixelWidth - cX); int cH = Math.Min((int)(r.Height * sy), bs.PixelHeight - cY);
+                                int cW = Math.Min((int)(r.Right * sx), bs.PixelWidth) - cX; int cH = Math.Min((int)(r.Bottom * sy), bs.PixelHeight) - cY;
                                 if (cW > 0 && cH > 0)
                                 {
+                                    // The cropped picture takes the place and size that the overlap
+                                    // has inside the overlay, so it keeps the on-screen region the
+                                    // user framed.
+                                    Rect o = img.TransformToVisual(exportOverlay).TransformBounds(new Rect(cX / sx, cY / sy, cW / sx, cH / sy));
                                     img.Source = new CroppedBitmap(bs, new Int32Rect(cX, cY, cW, cH));
-                                    // The cropped picture takes the overlay's place and size on
-                                    // the canvas, so it keeps the on-screen region the user
-                                    // framed.
-                                    img.Width = exportOverlay.Width; img.Height = exportOverlay.Height;
-                                    Canvas.SetLeft(img, Canvas.GetLeft(exportOverlay)); Canvas.SetTop(img, Canvas.GetTop(exportOverlay)); img.UpdateLayout();
+                                    img.Width = o.Width; img.Height = o.Height;
+                                    Canvas.SetLeft(img, Canvas.GetLeft(exportOverlay) + o.X); Canvas.SetTop(img, Canvas.GetTop(exportOverlay) + o.Y); img.UpdateLayout();
                                     selectedElement = img; UpdateSelectionVisuals();
                                 }
 

@@ -15,8 +15,8 @@ namespace MapCreator
         {
             if (fType == "なし") return Brushes.Transparent;
             Color c = Colors.Black;
-            // Any colour name not listed falls back to black. 黄 and ｵﾚﾝｼﾞ share one branch here.
-            if (cStr == "赤") c = Colors.Red; else if (cStr == "青") c = Colors.DodgerBlue; else if (cStr == "緑") c = Colors.Green; else if (cStr == "白") c = Colors.White; else if (cStr == "黄" || cStr == "ｵﾚﾝｼﾞ") c = Colors.Orange; else if (cStr == "灰") c = Colors.Gray;
+            // Any colour name not listed falls back to black.
+            if (cStr == "赤") c = Colors.Red; else if (cStr == "青") c = Colors.DodgerBlue; else if (cStr == "緑") c = Colors.Green; else if (cStr == "白") c = Colors.White; else if (cStr == "黄") c = Colors.Yellow; else if (cStr == "ｵﾚﾝｼﾞ") c = Colors.Orange; else if (cStr == "灰") c = Colors.Gray;
 
             // Alpha 100 of 255 gives a solid fill of roughly 40% opacity. The 半透明 fill below uses
             // 50, about 20%.

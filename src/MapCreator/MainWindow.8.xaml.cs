@@ -270,7 +270,7 @@ namespace MapCreator
                                 : new Point(w / 2, h + 15);
                             // The tip is stored relative to the balloon's top-left corner: 20
                             // above the top edge, or 15 below the bottom edge.
-                            balloonCanvas.Tag = $"{tailTip.X},{tailTip.Y}";
+                            balloonCanvas.Tag = FormattableString.Invariant($"{tailTip.X},{tailTip.Y}");
                 
                             System.Windows.Shapes.Path tailPath = new System.Windows.Shapes.Path
                             {
@@ -342,9 +342,9 @@ namespace MapCreator
                             cvs.Height = tb.ActualHeight;
                             string[] parts = cvs.Tag.ToString().Split(',');
                             // The tail tip is read back from the Tag as "x,y", the format written
-                            // when the balloon is created; double.Parse uses the current culture,
-                            // so the separator must match the one used when writing it.
-                            Point tailTip = new Point(double.Parse(parts[0]), double.Parse(parts[1]));
+                            // when the balloon is created; both sides use the invariant culture,
+                            // so a decimal comma never splits a number.
+                            Point tailTip = new Point(double.Parse(parts[0], System.Globalization.CultureInfo.InvariantCulture), double.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture));
                             // The direction is taken from the Name prefix, "BalloonUp_" or
                             // "BalloonDown_", so renaming the balloon canvas changes which way the
                             // tail is drawn.
@@ -370,10 +370,10 @@ namespace MapCreator
                             // w=100, h=40 and tip (50,55), the base spans x=40 to 60 on y=40.
                             if (type == "下")
                                 // 四角形の下辺中央から尻尾の先端へ伸ばす
-                                tailPath.Data = Geometry.Parse($"M 0,0 L {w},0 L {w},{h} L {w / 2 + 10},{h} L {tailTip.X},{tailTip.Y} L {w / 2 - 10},{h} L 0,{h} Z");
+                                tailPath.Data = Geometry.Parse(FormattableString.Invariant($"M 0,0 L {w},0 L {w},{h} L {w / 2 + 10},{h} L {tailTip.X},{tailTip.Y} L {w / 2 - 10},{h} L 0,{h} Z"));
                             else
                                 // 四角形の上辺中央から尻尾の先端へ伸ばす
-                                tailPath.Data = Geometry.Parse($"M 0,{h} L {w},{h} L {w},0 L {w / 2 + 10},0 L {tailTip.X},{tailTip.Y} L {w / 2 - 10},0 L 0,0 Z");
+                                tailPath.Data = Geometry.Parse(FormattableString.Invariant($"M 0,{h} L {w},{h} L {w},0 L {w / 2 + 10},0 L {tailTip.X},{tailTip.Y} L {w / 2 - 10},0 L 0,0 Z"));
                         }
                     }
                     // Canvas の中から、文字を持つ TextBox を取り出す

@@ -316,11 +316,12 @@ namespace MapCreator
                     }
                     else if (e.Key == Key.V && Keyboard.Modifiers == ModifierKeys.Control && !string.IsNullOrEmpty(clipboardXaml))
                     {
-                        // Viewport centre in scrolled content coordinates, used as the paste
-                        // position for the keyboard shortcut.
+                        // Viewport centre in scrolled content coordinates, divided by the zoom to
+                        // give canvas coordinates, used as the paste position for the keyboard
+                        // shortcut.
                         Point center = new Point(
-                            MainScrollViewer.HorizontalOffset + MainScrollViewer.ViewportWidth / 2,
-                            MainScrollViewer.VerticalOffset + MainScrollViewer.ViewportHeight / 2);
+                            (MainScrollViewer.HorizontalOffset + MainScrollViewer.ViewportWidth / 2) / MapScaleTransform.ScaleX,
+                            (MainScrollViewer.VerticalOffset + MainScrollViewer.ViewportHeight / 2) / MapScaleTransform.ScaleY);
                         PasteElement(center); // 画面中央に貼り付け
                         e.Handled = true;
                     }
@@ -657,7 +658,7 @@ namespace MapCreator
             DrawingCanvas.Children.Remove(roadBorderOverlay);
 
             // 状態情報をCanvasのTagに記録
-            DrawingCanvas.Tag = $"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}";
+            DrawingCanvas.Tag = FormattableString.Invariant($"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}");
 
             try
             {
@@ -693,7 +694,7 @@ namespace MapCreator
 
                 // The current view is stored so a redo can return to this scroll position and
                 // zoom.
-                DrawingCanvas.Tag = $"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}";
+                DrawingCanvas.Tag = FormattableString.Invariant($"{MainScrollViewer.HorizontalOffset},{MainScrollViewer.VerticalOffset},{MapScaleTransform.ScaleX}");
                 redoStack.Push(GetSafeXaml(DrawingCanvas));
                 RestoreCanvasFromXaml(undoStack.Pop());
                 isModified = true;
