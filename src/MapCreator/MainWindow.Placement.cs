@@ -48,10 +48,10 @@ namespace MapCreator
             DrawPolygonToggle.IsChecked = false;
         }
 
-        // ★追加：テキスト追加用メソッド
+        // テキスト追加用メソッド
         private void AddTextAt(Point pos)
         {
-            // ★追加：空文字ではなくプレースホルダー文字を渡す
+            // 空文字ではなくプレースホルダー文字を渡す
             FrameworkElement textElement = CreateTextElement("テキストを入力");
             PlaceElement(textElement, pos);
             TextBox tb = FindTextBox(textElement);
@@ -76,7 +76,7 @@ namespace MapCreator
             System.Windows.MessageBox.Show("【無料お試し版】では画像を出力できません。", "案内", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
         }
 
-        // ★追加：丸図形の配置メソッド
+        // 丸図形の配置メソッド
         private void AddCircleAt(Point pos)
         {
             // 色設定とポップアップを反映
@@ -93,14 +93,14 @@ namespace MapCreator
             {
                 Width = 100,
                 Height = 100,
-                // ★追加：テーマを見て色を取得
+                // テーマを見て色を取得
                 Fill = GetShapeFillBrush(fillType, fillColorName),
                 Stroke = GetShapeStrokeBrush(strokeColorName),
                 StrokeThickness = thickness,
                 StrokeDashArray = dashes
             };
 
-            // ★追加：テーマ切り替え時用の目印（Tag）をつける
+            // テーマ切り替え時用の目印（Tag）をつける
             el.Tag = "ShapeFill:" + fillType + ":" + fillColorName;
 
             SetupTransform(el);
@@ -157,7 +157,7 @@ namespace MapCreator
             PlaceElement(wrapper, pos);
         }
 
-        // ★追加：画像の配置メソッド
+        // 画像の配置メソッド
         private void AddImageAt(Point pos, string uri)
         {
             // Any failure to build the bitmap, such as an unreadable file or a bad path, is
@@ -177,7 +177,7 @@ namespace MapCreator
             catch { System.Windows.MessageBox.Show("画像の読み込みに失敗しました。"); }
         }
 
-        // ★追加：パーツの最前面配置メソッド
+        // パーツの最前面配置メソッド
         private void PlaceElement(FrameworkElement element, Point pos)
         {
             element.Cursor = Cursors.Hand;
@@ -199,7 +199,7 @@ namespace MapCreator
 
             DrawingCanvas.Children.Add(element);
 
-            // ★追加：配置した瞬間にレイアウト（内部サイズ）を確定させる
+            // 配置した瞬間にレイアウト（内部サイズ）を確定させる
             element.UpdateLayout();
 
             // BringToFront runs after UpdateLayout and after the element is a canvas child, so it
@@ -230,7 +230,7 @@ namespace MapCreator
                 if (e is FrameworkElement fe)
                 {
                     RestoreShapeFills(fe);
-                    // ★修正：パーツに合わせて適切なイベントを付与
+                    // パーツに合わせて適切なイベントを付与
                     if (fe is Border b && b.Child is TextBox txt)
                     {
                         AttachTextBoxEvents(txt);

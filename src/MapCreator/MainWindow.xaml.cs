@@ -18,7 +18,7 @@ namespace MapCreator
     public partial class MainWindow : Window
     {
         // --- フィールド ---
-        // ★修正: 単一選択オブジェクトへのアクセスを選択リストの1番目に変更
+        // 単一選択オブジェクトへのアクセスを選択リストの1番目に変更
         // これにより、回転・変形・透明度などの機能が複数選択リストを正しく参照するようになります。
         private UIElement selectedElement
         {
@@ -37,7 +37,7 @@ namespace MapCreator
         private DragAction currentAction = DragAction.None;
         private UIElement draggingElement = null;
         private Point clickOffset, lastMousePos; 
-        private List<UIElement> selectedElements = new List<UIElement>(); // ★追加: 複数選択リスト
+        private List<UIElement> selectedElements = new List<UIElement>(); // 複数選択リスト
         private int movingPointIndex = -1;
         
         
@@ -79,7 +79,7 @@ namespace MapCreator
         private string lastProjectDir = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         private string lastImageDir = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
         private bool isModified = false;
-        private bool isDrawingJustFinished = false; // ★追加: 描画直後のコンテキストメニュー抑止用フラグ
+        private bool isDrawingJustFinished = false; // 描画直後のコンテキストメニュー抑止用フラグ
 
         // Undo/Redo用スタック
         private Stack<string> undoStack = new Stack<string>();
@@ -187,7 +187,7 @@ namespace MapCreator
             ctxCanvas.Items.Add(printMenu);
             DrawingCanvas.ContextMenu = ctxCanvas;
 
-            // ★追加: 描画直後に右クリックメニューが開くのを抑止
+            // 描画直後に右クリックメニューが開くのを抑止
             DrawingCanvas.ContextMenuOpening += (s, e) => {
                 // Swallows exactly one menu opening, then clears the flag so the next right click
                 // shows the menu normally.
@@ -197,7 +197,7 @@ namespace MapCreator
                 }
             };
 
-            // ★Escキーで描画中止・選択解除、Deleteキーで選択オブジェクト削除
+            // Escキーで描画中止・選択解除、Deleteキーで選択オブジェクト削除
             this.PreviewKeyDown += (s, e) => {
                 // Keys typed into a TextBox must reach it unchanged; otherwise Backspace, Delete
                 // and arrows would edit the drawing instead of the text.
@@ -221,7 +221,7 @@ namespace MapCreator
                         RefreshRoadBorders(); // 描画を確定しない場合は枠表示を戻す
                         e.Handled = true;
                     }
-                    // ★追加: 選択状態の解除
+                    // 選択状態の解除
                     else if (selectedElements.Count > 0)
                     {
                         selectedElements.Clear();
@@ -229,7 +229,7 @@ namespace MapCreator
                         e.Handled = true;
                     }
                     
-                    // ★追加: 貼り付け待機状態の解除
+                    // 貼り付け待機状態の解除
                     if (pendingAction != "")
                     {
                         pendingAction = "";
@@ -237,7 +237,7 @@ namespace MapCreator
                         e.Handled = true;
                     }
 
-                    // ★追加: 画像保存モード（範囲指定）のキャンセル処理を追加
+                    // 画像保存モード（範囲指定）のキャンセル処理を追加
                     if (isExportMode || isTrimMode)
                     {
                         isExportMode = false;
@@ -250,7 +250,7 @@ namespace MapCreator
                 }
                 else
                 {
-                    // ★追加: 描画中（道路線編集中）の線の頂点を1つ戻す (Backspaceキー)
+                    // 描画中（道路線編集中）の線の頂点を1つ戻す (Backspaceキー)
                     if (e.Key == Key.Back)
                     {
                         // The last point follows the mouse, so at least two points must remain:
@@ -261,7 +261,7 @@ namespace MapCreator
                         {
                             // 最後に追加した「マウスを追従する一時的な頂点」の手前を削除
                             currentRoad.Points.RemoveAt(currentRoad.Points.Count - 2);
-                            RefreshRoadBorders(); // ★追加: 枠表示を更新
+                            RefreshRoadBorders(); // 枠表示を更新
                             e.Handled = true; return;
                         }
                         else if (currentPolygon != null && currentPolygon.Points.Count > 2)
@@ -279,7 +279,7 @@ namespace MapCreator
                         }
                     }
 
-                    // ★Ctrl + G でグループ化、Ctrl + Shift + G でグループ解除
+                    // Ctrl + G でグループ化、Ctrl + Shift + G でグループ解除
                     if (e.Key == Key.G && Keyboard.Modifiers == ModifierKeys.Control)
                     {
                         GroupElements();
@@ -302,10 +302,10 @@ namespace MapCreator
                         }
                         selectedElements.Clear();
                         UpdateSelectionVisuals();
-                        RefreshRoadBorders(); // ★追加: 削除後の枠表示更新
+                        RefreshRoadBorders(); // 削除後の枠表示更新
                         e.Handled = true;
                     }
-                    // ★選択項目のコピーと貼り付け (Ctrl+C / Ctrl+V)
+                    // 選択項目のコピーと貼り付け (Ctrl+C / Ctrl+V)
                     else if (e.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control && selectedElement != null)
                     {
                         // 背景画像はコピー対象外とする
@@ -357,7 +357,7 @@ namespace MapCreator
                             return;
                         }
 
-                        // ★微調整機能
+                        // 微調整機能
                         if (!e.IsRepeat) SaveStateForUndo(); // キーを押し続けてもスタックを埋め尽くさないよう、最初の1回だけ保存
 
                         // Each press moves 0.5 units, or 5 units with Shift; holding a key repeats
@@ -391,7 +391,7 @@ namespace MapCreator
         // --- 起動時の処理 ---
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            DrawingCanvas.Focus(); // ★キーボード操作ができるように初期フォーカスを設定
+            DrawingCanvas.Focus(); // キーボード操作ができるように初期フォーカスを設定
             LoadSettings(); // 保存先を復元
 
             // Centres the view on the map area at start-up; if the viewport is larger than the map
@@ -399,7 +399,7 @@ namespace MapCreator
             MainScrollViewer.ScrollToHorizontalOffset((MainMapArea.Width - MainScrollViewer.ActualWidth) / 2);
             MainScrollViewer.ScrollToVerticalOffset((MainMapArea.Height - MainScrollViewer.ActualHeight) / 2);
             
-            // ★道路描画ボタンの横に「縁あり」チェックボックスを追加
+            // 道路描画ボタンの横に「縁あり」チェックボックスを追加
             if (DrawRoadToggle.Parent is Panel panel)
             {
                 CheckBox cbRoadBorder = new CheckBox
@@ -416,7 +416,7 @@ namespace MapCreator
                 // checkbox is created but never shown.
                 if (rIdx >= 0) panel.Children.Insert(rIdx + 1, cbRoadBorder);
 
-                // ★印刷ボタンの追加（お試し版では押しても印刷できません表示）
+                // 印刷ボタンの追加（お試し版では押しても印刷できません表示）
                 Button btnPrintRight = new Button
                 {
                     Content = "🖨 印刷/PDF",
@@ -606,7 +606,7 @@ namespace MapCreator
             SetZoomDelta(-0.05);
         }
 
-        // ★拡縮処理の共通化（指定した座標を中心にズーム）
+        // 拡縮処理の共通化（指定した座標を中心にズーム）
         private void SetZoomDelta(double delta, Point? zoomCenter = null)
         {
             double currentScale = MapScaleTransform.ScaleX;
