@@ -392,14 +392,14 @@ namespace MapCreator
 
                 if (currentAction == DragAction.ExportArea || currentAction == DragAction.ExportPrint || currentAction == DragAction.TrimArea)
                 {
-                    bool isE = (currentAction == DragAction.ExportArea);
-                    bool isP = (currentAction == DragAction.ExportPrint);
-                    bool isT = (currentAction == DragAction.TrimArea);
+                    bool isExport = (currentAction == DragAction.ExportArea);
+                    bool isPrint = (currentAction == DragAction.ExportPrint);
+                    bool isTrim = (currentAction == DragAction.TrimArea);
                     // Both modes are reset before any dialog opens, so cancelling a dialog still
                     // ends export or trim mode.
                     currentAction = DragAction.None; isExportMode = false; isTrimMode = false;
                     DrawingCanvas.Cursor = Cursors.Arrow; exportOverlay.Visibility = Visibility.Collapsed;
-                    if (isE || isP)
+                    if (isExport || isPrint)
                     {
                         if (exportOverlay.Width > 20 && exportOverlay.Height > 20)
                         {
@@ -442,7 +442,7 @@ namespace MapCreator
                             }
                             rtb.Render(dv);
 
-                            if (isE)
+                            if (isExport)
                             {
                                 SaveFileDialog sfd = new SaveFileDialog { Filter = "PNG Image (*.png)|*.png", InitialDirectory = lastProjectDir };
                                 // PNGはロスレスなので画質劣化はありません
@@ -469,7 +469,7 @@ namespace MapCreator
                                     }
                                 }
                             }
-                            else if (isP)
+                            else if (isPrint)
                             {
                                 PrintDialog pd = new PrintDialog();
                                 if (pd.ShowDialog() == true)
@@ -493,7 +493,7 @@ namespace MapCreator
                             }
                         }
                     }
-                    else if (isT)
+                    else if (isTrim)
                     {
                         if (trimTarget is Image img && img.Source is BitmapSource bs && exportOverlay.Width > 10 && exportOverlay.Height > 10)
                         {

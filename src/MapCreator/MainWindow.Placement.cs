@@ -365,14 +365,14 @@ namespace MapCreator
                     string strokeColorName = ((ComboBoxItem)ShapeStrokeColorCombo.SelectedItem).Content.ToString();
                     double thickness = double.Parse(((ComboBoxItem)ShapeThicknessCombo.SelectedItem).Content.ToString());
                     string lineType = ((ComboBoxItem)ShapeLineTypeCombo.SelectedItem).Content.ToString();
-                    System.Windows.Media.DoubleCollection dashes2 = GetDashArray(lineType);
+                    System.Windows.Media.DoubleCollection dashes = GetDashArray(lineType);
 
                     currentCircle = new Ellipse
                     {
                         Fill = GetShapeFillBrush(fillType, fillColorName),
                         Stroke = GetShapeStrokeBrush(strokeColorName),
                         StrokeThickness = thickness,
-                        StrokeDashArray = dashes2
+                        StrokeDashArray = dashes
                     };
 
                     // テーマ用の目印

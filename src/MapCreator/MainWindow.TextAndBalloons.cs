@@ -23,7 +23,7 @@ namespace MapCreator
             {
                 // Only polylines whose Tag starts with "Road:" are restyled; other selected items
                 // are left alone.
-                if (elem is Polyline pl && pl.Tag is string s && s.ToString().StartsWith("Road:"))
+                if (elem is Polyline pl && pl.Tag is string s && s.StartsWith("Road:"))
                 {
                     // 太さの変更
                     double thickness = 20;
